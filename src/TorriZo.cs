@@ -20,7 +20,7 @@ namespace TorriZo {
         const string JournalName = "transaction";
         static readonly byte[] Marker = Encoding.ASCII.GetBytes("jalteto.production-update.v1\r\nthird-job-v41-20261115\r\n");
         static readonly byte[] NewLauncher = Encoding.ASCII.GetBytes("@echo off\r\nsetlocal DisableDelayedExpansion\r\n\"%~dp0JaltetoUpdater.exe\" --play\r\nif errorlevel 1 (\r\necho Jalteto did not start. See the message above.\r\npause\r\nexit /b 1\r\n)\r\n");
-        static readonly Pin OriginalLauncher = new Pin(169, "3ef0fb1606a99199e52a77b7fd97bea488737c95d2d8c2e88f993af94c6eaa8b");
+        static readonly Pin OriginalLauncher = new Pin(169, "97ef80b9362c5c2732d4d15666a5b7ac1337b3cd9fb0a8535c1d9b0ddd65c3a0");
         static readonly string[] BaselineAnchors = { "engine.exe", "data/Config/config.pk", "data/HyperText/e/e.pk" };
         readonly string root;
         readonly string work;

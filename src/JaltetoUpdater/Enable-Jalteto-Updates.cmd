@@ -1,0 +1,3 @@
+@echo off
+"%~dp0JaltetoUpdater.exe" --install "%~dp0."
+pause
