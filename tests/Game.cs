@@ -69,4 +69,34 @@ namespace Tests {
             return port;
         }
     }
+
+    /// <summary>stubs/update-server.py publishing into a folder of its own and serving it on 127.0.0.1.</summary>
+    sealed class Server : IDisposable {
+        internal readonly string Folder = Path.Combine(Path.GetTempPath(), "jalteto-server-" + Guid.NewGuid().ToString("N"));
+        internal readonly string Address;
+        readonly Process process;
+
+        internal Server() {
+            int port = Game.FreePort();
+            Address = "http://127.0.0.1:" + port + "/";
+            Directory.CreateDirectory(Folder);
+            process = Process.Start(new ProcessStartInfo("python3", Script + " serve " + Folder + " " + port) { UseShellExecute = false });
+            for (int tries = 0; ; tries++) {
+                try { using (new TcpClient("127.0.0.1", port)) return; } catch (SocketException) when (tries < 100) { Thread.Sleep(100); }
+            }
+        }
+
+        static string Script { get { return Path.Combine(Game.Repo, "stubs/update-server.py"); } }
+
+        /// <summary>Publishes the game folder tree, less its launcher, as the given release.</summary>
+        internal void Publish(string tree, int version) {
+            File.Delete(Path.Combine(tree, "Play-Jalteto.bat"));
+            using (Process publish = Process.Start(new ProcessStartInfo("python3", Script + " publish " + tree + " " + version + " " + Folder) { UseShellExecute = false })) {
+                publish.WaitForExit();
+                if (publish.ExitCode != 0) throw new Exception("publish failed");
+            }
+        }
+
+        public void Dispose() { process.Kill(); process.Dispose(); }
+    }
 }

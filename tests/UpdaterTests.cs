@@ -43,5 +43,109 @@ namespace Tests {
             Assert.Throws<InvalidDataException>(() => Release.VerifySuccessor(two, one));
             Assert.Throws<InvalidDataException>(() => Release.VerifySuccessor(one, Release.Read(Game.Envelope("{\"files\":{},\"version\":1}"))));
         }
+
+        static string Updater(string game, string mode, string server) { return Game.Run(Path.Combine(game, "JaltetoUpdater.exe"), mode, server).Item2; }
+
+        /// <summary>A release that changes config.pk, adds data/new.pk and removes e.pk.</summary>
+        static void PublishEdited(Server server, int version) {
+            string tree = Game.Copy();
+            File.WriteAllText(Path.Combine(tree, Config), "config of release " + version);
+            File.WriteAllText(Path.Combine(tree, "data/new.pk"), "added");
+            File.Delete(Path.Combine(tree, "data/HyperText/e/e.pk"));
+            server.Publish(tree, version);
+        }
+
+        [Fact]
+        public void PlayAppliesANewerReleaseAndStartsTheGameThenFindsNothingNewer() {
+            string game = Game.Enabled();
+            using (Server server = new Server()) {
+                PublishEdited(server, 1);
+                string output = Updater(game, "--play", server.Address);
+                Assert.Contains("Downloading changed game files...", output);
+                Assert.Contains("Verified update version 1.", output);
+                Assert.Contains("engine.exe started with: /load english", output);
+                Assert.Equal("config of release 1", File.ReadAllText(Path.Combine(game, Config)));
+                Assert.Equal("added", File.ReadAllText(Path.Combine(game, "data/new.pk")));
+                Assert.False(File.Exists(Path.Combine(game, "data/HyperText/e/e.pk")));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(server.Folder, "windows.json")), File.ReadAllBytes(Path.Combine(game, ".torrizo/verified.json")));
+                output = Updater(game, "--play", server.Address);
+                Assert.DoesNotContain("Applying", output);
+                Assert.Contains("engine.exe started with: /load english", output);
+            }
+        }
+
+        [Fact]
+        public void AnUnreachableServerStartsTheGameOnPlayAndFailsUpdate() {
+            string game = Game.Enabled(), server = "http://127.0.0.1:" + Game.FreePort() + "/";
+            string output = Updater(game, "--play", server);
+            Assert.Contains("Update unavailable. Continuing with the last verified files.", output);
+            Assert.Contains("engine.exe started with: /load english", output);
+            var update = Game.Run(Path.Combine(game, "JaltetoUpdater.exe"), "--update", server);
+            Assert.Equal(1, update.Item1);
+            Assert.Contains("Installed files are coherent.", update.Item2);
+        }
+
+        [Fact]
+        public void RefusedReleasesLeaveTheFolderAsItWas() {
+            string game = Game.Enabled();
+            using (Server server = new Server()) {
+                PublishEdited(server, 1);
+                string manifest = Path.Combine(server.Folder, "windows.json"), blob = Directory.GetFiles(Path.Combine(server.Folder, "files")).OrderBy(x => new FileInfo(x).Length).Last();
+                byte[] signed = File.ReadAllBytes(manifest), served = File.ReadAllBytes(blob);
+                File.WriteAllBytes(blob, served.Select(x => (byte)(x ^ 1)).ToArray());
+                Assert.Equal(1, Game.Run(Path.Combine(game, "JaltetoUpdater.exe"), "--update", server.Address).Item1);
+                File.WriteAllBytes(blob, served);
+                string text = Encoding.ASCII.GetString(signed);
+                int flip = text.IndexOf("\"signature\": \"") + 14;
+                File.WriteAllText(manifest, text.Substring(0, flip) + (text[flip] == 'A' ? 'B' : 'A') + text.Substring(flip + 1));
+                Assert.Contains("signature", Updater(game, "--update", server.Address));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(Game.Repo, "stubs/game", Config)), File.ReadAllBytes(Path.Combine(game, Config)));
+                Assert.False(Directory.Exists(Path.Combine(game, ".torrizo/transaction")) || File.Exists(Path.Combine(game, "data/new.pk")));
+                PublishEdited(server, 2);
+                Assert.Contains("Verified update version 2.", Updater(game, "--update", server.Address));
+                PublishEdited(server, 1);
+                Assert.Contains("older", Updater(game, "--update", server.Address));
+                Assert.Equal("config of release 2", File.ReadAllText(Path.Combine(game, Config)));
+            }
+        }
+
+        /// <summary>
+        /// The journal of an update to a release changing config.pk, stopped after its commit point
+        /// with config.pk already replaced.
+        /// </summary>
+        static string Interrupted(out byte[] next) {
+            string game = Game.Enabled(), journal = Path.Combine(game, ".torrizo/transaction");
+            byte[] after = Encoding.ASCII.GetBytes("config of release 1");
+            next = Game.Envelope("{\"version\":1,\"files\":{\"" + Config + "\":{\"size\":" + after.Length + ",\"sha256\":\"" + Release.Hash(after) + "\"}}}");
+            Directory.CreateDirectory(journal);
+            File.Copy(Path.Combine(game, Config), Path.Combine(journal, "before-0"));
+            File.WriteAllBytes(Path.Combine(journal, "after-0"), after);
+            File.WriteAllBytes(Path.Combine(journal, "next.json"), next);
+            File.WriteAllBytes(Path.Combine(game, Config), after);
+            return game;
+        }
+
+        [Fact]
+        public void AnInterruptedUpdateIsRolledBackOrCompletedWhenTheReceiptNamesIt() {
+            byte[] next;
+            string unreachable = "http://127.0.0.1:" + Game.FreePort() + "/", game = Interrupted(out next);
+            Assert.Contains("engine.exe started with", Updater(game, "--play", unreachable));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(Game.Repo, "stubs/game", Config)), File.ReadAllBytes(Path.Combine(game, Config)));
+            Assert.False(Directory.Exists(Path.Combine(game, ".torrizo/transaction")));
+            game = Interrupted(out next);
+            File.WriteAllBytes(Path.Combine(game, ".torrizo/verified.json"), next);
+            Assert.Contains("engine.exe started with", Updater(game, "--play", unreachable));
+            Assert.Equal("config of release 1", File.ReadAllText(Path.Combine(game, Config)));
+            Assert.False(Directory.Exists(Path.Combine(game, ".torrizo/transaction")));
+        }
+
+        [Fact]
+        public void PlayInAFolderNeverEnabledIsRefused() {
+            string game = Game.Copy();
+            File.Copy(Path.Combine(Game.Bin, "JaltetoUpdater.exe"), Path.Combine(game, "JaltetoUpdater.exe"));
+            var run = Game.Run(Path.Combine(game, "JaltetoUpdater.exe"), "--play");
+            Assert.Equal(1, run.Item1);
+            Assert.Contains("Run Enable-Jalteto-Updates.cmd first.", run.Item2);
+        }
     }
 }
