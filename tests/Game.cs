@@ -19,7 +19,7 @@ namespace Tests {
 
         internal static string Copy() {
             string folder = Path.Combine(Path.GetTempPath(), "jalteto-" + Guid.NewGuid().ToString("N"));
-            Start("cp", "-r " + Path.Combine(Repo, "stubs/game") + " " + folder).WaitForExit();
+            using (Process copy = Process.Start(Info("cp", "-r " + Path.Combine(Repo, "stubs/game") + " " + folder))) copy.WaitForExit();
             return folder;
         }
 
@@ -47,8 +47,6 @@ namespace Tests {
         static ProcessStartInfo Info(string file, string arguments) {
             return new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         }
-
-        static Process Start(string file, string arguments) { return Process.Start(Info(file, arguments)); }
 
         internal static byte[] Resource(string name) { return File.ReadAllBytes(Path.Combine(Repo, "resources", name)); }
 
