@@ -225,7 +225,7 @@ namespace TorriZo {
                 Pin after = next.Plan[relative];
                 if (!Pin.Same(before, after)) {
                     string ordinal = changes.Count.ToString(CultureInfo.InvariantCulture);
-                    changes.Add(new Change { Spot = relative, Target = GamePath(relative), Before = before, After = after, Backup = Path.Combine(directory, "before-" + ordinal), Staged = Path.Combine(directory, "after-" + ordinal) });
+                    changes.Add(new Change { Relative = relative, Target = GamePath(relative), Before = before, After = after, Backup = Path.Combine(directory, "before-" + ordinal), Staged = Path.Combine(directory, "after-" + ordinal) });
                 }
             }
             return changes;
@@ -280,7 +280,7 @@ namespace TorriZo {
                 if (change.After == null) File.Delete(change.Target);
                 else {
                     VerifyPin(change.Staged, change.After);
-                    EnsureParents(change.Spot);
+                    EnsureParents(change.Relative);
                     ReplaceFrom(change.Staged, change.Target, change.Before != null, journal);
                 }
                 VerifyPin(change.Target, change.After);
@@ -315,7 +315,7 @@ namespace TorriZo {
             // and every backup intact before any file is restored.
             foreach (Change change in changes) {
                 Pin actual = FilePin(change.Target);
-                if (!Pin.Same(actual, change.Before) && !Pin.Same(actual, change.After)) throw new IOException("Unexpected local file during recovery. " + change.Spot);
+                if (!Pin.Same(actual, change.Before) && !Pin.Same(actual, change.After)) throw new IOException("Unexpected local file during recovery. " + change.Relative);
                 if (change.Before != null) VerifyPin(change.Backup, change.Before);
             }
             foreach (Change change in changes) {
@@ -324,7 +324,7 @@ namespace TorriZo {
                     if (change.Before == null) {
                         File.Delete(change.Target);
                     } else {
-                        EnsureParents(change.Spot);
+                        EnsureParents(change.Relative);
                         // Here the exists flag is whether the target is present now, not before
                         // the update.
                         ReplaceFrom(change.Backup, change.Target, actual != null, journal);
@@ -458,7 +458,7 @@ namespace TorriZo {
             if (exists) File.Replace(temporary, target, null, false); else File.Move(temporary, target);
         }
 
-        sealed class Change { internal string Spot; internal string Target; internal string Backup; internal string Staged; internal Pin Before; internal Pin After; }
+        sealed class Change { internal string Relative; internal string Target; internal string Backup; internal string Staged; internal Pin Before; internal Pin After; }
     }
 
     internal sealed class Transfer {
