@@ -84,7 +84,7 @@ namespace TorriZo {
         private static void Save(string path, byte[] data, byte[] expected) {
             // The temporary file sits in the target's own directory, so Replace and Move stay on
             // one volume.
-            string temp = Path.Combine(Path.GetDirectoryName(path), ".launcher-swap-" + System.Guid.NewGuid().ToString("N"));
+            string temp = Path.Combine(Path.GetDirectoryName(path), ".launcher-swap-" + Guid.NewGuid().ToString("N"));
             try {
                 WriteNew(temp, data);
                 // The target is checked again just before the swap, so a file edited after
@@ -149,7 +149,7 @@ namespace TorriZo {
             }
         }
         private static void Run(string root, bool restore) {
-            UpdateStore bootstrap = new UpdateStore(root, Release.Read);
+            UpdateStore store = new UpdateStore(root, Release.Read);
             // The folder path is upper-cased before hashing, so paths that differ only in case
             // share one lock.
             using (Mutex mutex = new Mutex(false, "Local\\JaltetoLauncherProgress-" + Release.Hash(Encoding.UTF8.GetBytes(root.ToUpperInvariant())))) {
@@ -158,7 +158,7 @@ namespace TorriZo {
                 // previous owner has exited.
                 try { acquired = mutex.WaitOne(0); } catch (AbandonedMutexException) { acquired = true; }
                 if (!acquired) throw new IOException("Another launcher setup is running for this folder.");
-                try { RunLocked(root, restore, bootstrap); } finally { mutex.ReleaseMutex(); }
+                try { RunLocked(root, restore, store); } finally { mutex.ReleaseMutex(); }
             }
         }
         private static void RunLocked(string root, bool restore, UpdateStore store) {
