@@ -31,11 +31,11 @@ namespace TorriZo {
 
         internal UpdateStore(string directory, Func<byte[], Release> parseRelease) {
             string full = Path.GetFullPath(directory);
-            string root = Path.GetPathRoot(full);
+            string driveRoot = Path.GetPathRoot(full);
             // UNC paths and the bare drive root are refused.
-            if (root == null || root.StartsWith(@"\\", StringComparison.Ordinal) || full.TrimEnd('\\') == root.TrimEnd('\\')) throw new IOException("Choose a game folder on a local drive.");
+            if (driveRoot == null || driveRoot.StartsWith(@"\\", StringComparison.Ordinal) || full.TrimEnd('\\') == driveRoot.TrimEnd('\\')) throw new IOException("Choose a game folder on a local drive.");
             this.root = full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            DriveInfo drive = new DriveInfo(root);
+            DriveInfo drive = new DriveInfo(driveRoot);
             // Only fixed or removable NTFS drives pass, before anything is written.
             if ((drive.DriveType != DriveType.Fixed && drive.DriveType != DriveType.Removable) || !String.Equals(drive.DriveFormat, "NTFS", StringComparison.OrdinalIgnoreCase)) throw new IOException("The game folder must be on a local NTFS drive.");
             // Every ancestor must be a real directory. A reparse point anywhere makes Inspect
